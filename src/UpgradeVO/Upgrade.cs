@@ -140,10 +140,10 @@ namespace IxtaLor.VitalObjects.UpgradeVO
             }
         }
 
-        public void CreateDBSnapShot(string folder)
+        public bool CreateDBSnapShot(string folder)
         {
             GetSnapshotDB(mVODBName, folder);
-            OnMaster(String.Format("CREATE DATABASE [{0}] ON (NAME = [{1}], FILENAME = '{2}') AS SNAPSHOT OF [{1}]", mSnapshotName, mVODBName, mSnapshotFile));
+            return OnMaster(String.Format("CREATE DATABASE [{0}] ON (NAME = [{1}], FILENAME = '{2}') AS SNAPSHOT OF [{1}]", mSnapshotName, mVODBName, mSnapshotFile));
         }
 
         public void RevertDBSnapShot()

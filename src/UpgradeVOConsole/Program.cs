@@ -84,7 +84,8 @@ namespace UpgradeVOConsole
                 {
                     options.DBSnapshotFolder += "\\";
                 }
-                 up.CreateDBSnapShot(options.DBSnapshotFolder);
+                if (!up.CreateDBSnapShot(options.DBSnapshotFolder))
+                    return -1;
             }
 
             up.GetSnapshotDB(options.VODBName, options.DBSnapshotFolder);

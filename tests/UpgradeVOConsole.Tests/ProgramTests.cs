@@ -95,6 +95,8 @@ public class ProgramTests
         Assert.Equal(0, Run("-f", "snapshots"));
         Assert.False(File.Exists("server/VO_snapshot"));
         Assert.Equal(1L, Sql("server/VO", "SELECT COUNT(*) FROM t"));
+        File.Create("server/VO_snapshot").Close();
+        Assert.Equal(-1, Run("-f", "snapshots", "-g", "Y"));
     }
 
     [Fact]
