@@ -18,8 +18,7 @@ namespace UpgradeVOConsole
             if (args.Length == 0)
                 return INVALID_ARGUMENTS;
 
-            CommandArgsParser options = null;
-            options = CommandLine.Parser.Default.ParseArguments<CommandArgsParser>(args)
+            CommandArgsParser options = CommandLine.Parser.Default.ParseArguments<CommandArgsParser>(args)
                 .Value;
             if (options == null)
                 return INVALID_ARGUMENTS;
